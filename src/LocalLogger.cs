@@ -1,0 +1,7 @@
+namespace CommunicationPlatform
+{
+    public interface LocalLogger
+    {
+        void Log(string str);
+    }
+}
