@@ -109,7 +109,7 @@ namespace CommunicationPlatform
             try
             {
                 serviceAddress = new EndpointAddress(address);
-                cf = new DuplexChannelFactory<IServerWithCallback>(callbackimp, new NetTcpBinding(), serviceAddress);
+                cf = new DuplexChannelFactory<IServerWithCallback>(callbackimp, new NetTcpBinding(SecurityMode.None), serviceAddress);
                 cf.Closed += new EventHandler(cf_Closed);
                 cf.Faulted += new EventHandler(cf_Faulted);
                 srv = cf.CreateChannel();
