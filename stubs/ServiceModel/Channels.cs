@@ -46,7 +46,7 @@ namespace System.ServiceModel
         public static OperationContext Current
         {
             get { return current; }
-            set { current = value; }
+            internal set { current = value; }
         }
 
         public IContextChannel Channel { get; private set; }
