@@ -182,7 +182,7 @@ namespace CommunicationPlatform
             catch (Exception e)
             {
                 log("Testconnection failed: " + e.Message);
-
+                throw;
             }
 
         }
@@ -196,15 +196,23 @@ namespace CommunicationPlatform
             if (ch == null)
                 return;
 
-            ClientEntry ce = clients.Find(x => x.channel.Equals(ch));
+            ClientEntry ce;
 
             lock (syncIDQuery)
             {
+                ce = clients.Find(x => x.channel.Equals(ch));
+
+                if (ce != null)
+                    clients.Remove(ce);
+
                 ClientEntry ce2 = clientsWithoutID.Find(x => x.channel.Equals(ch));
 
                 if (ce2 != null)
                     clientsWithoutID.Remove(ce2);
             }
+
+            runIDthread = false;
+            newIDQuery.Set();
 
             if (ce != null)
             {
@@ -281,7 +289,7 @@ namespace CommunicationPlatform
 
             log("service discovery behaviour..");
             ServiceDiscoveryBehavior discoveryBehavior = new ServiceDiscoveryBehavior();
-            duplex.Description.Behaviors.Add(new ServiceDiscoveryBehavior());
+            duplex.Description.Behaviors.Add(discoveryBehavior);
             discoveryBehavior.AnnouncementEndpoints.Add(new UdpAnnouncementEndpoint());
             duplex.Description.Endpoints.Add(new UdpDiscoveryEndpoint());
 

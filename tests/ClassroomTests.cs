@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace CommunicationPlatform.Tests
@@ -129,10 +131,13 @@ namespace CommunicationPlatform.Tests
         {
             ClientEntry entry = Connect("Room107");
             Assert.True(Client.Ping());
+            object session = typeof(Server).GetField("server", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Thread idQuery = (Thread)typeof(ServerWCallbackImpl).GetField("idQueryThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(session);
 
             Server.Stop();
 
             Assert.Same(entry, teacher.WaitFor(teacher.disconnected, student.uniqueID));
+            Assert.True(idQuery.Join(5000), "the session's ID query thread ends with it");
             Assert.False(Client.Ping());
             Assert.False(Client.Connected);
         }
