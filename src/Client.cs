@@ -56,7 +56,7 @@ namespace CommunicationPlatform
             {
                 log("Finding Class Service...");
                 FindCriteria fc = new FindCriteria(typeof(IServerWithCallback));
-                fc.Duration = System.TimeSpan.FromSeconds((double)3);
+                fc.Duration = TimeSpan.FromSeconds(3);
 
                 DiscoveryClient disc_clnt = new DiscoveryClient(new UdpDiscoveryEndpoint());
                 findresponse = disc_clnt.Find(fc);
@@ -73,19 +73,19 @@ namespace CommunicationPlatform
                 endpoints.Clear();
                 classrooms.Clear();
 
-                foreach (EndpointDiscoveryMetadata tDedm in findresponse.Endpoints)
+                foreach (EndpointDiscoveryMetadata edm in findresponse.Endpoints)
                 {
-                    endpoints.Add(tDedm.Address.Uri.ToString());
-                    int i = tDedm.Address.Uri.ToString().LastIndexOf('/');
+                    endpoints.Add(edm.Address.Uri.ToString());
+                    int i = edm.Address.Uri.ToString().LastIndexOf('/');
 
-                    string cname = tDedm.Address.Uri.ToString().Substring(i + 1);
+                    string cname = edm.Address.Uri.ToString().Substring(i + 1);
 
                     if (!classrooms.Contains(cname))
                     {
                         log("   Classroom: " + cname);
                         classrooms.Add(cname);
                     }
-                    log("      Service: " + tDedm.Address.Uri.ToString());
+                    log("      Service: " + edm.Address.Uri.ToString());
                 }
 
                 log("Services found: " + endpoints.Count.ToString() + " Clasrrom found: " + classrooms.Count.ToString());
