@@ -162,19 +162,18 @@ namespace CommunicationPlatform
                 incomingChannel.Closed += new EventHandler(Channel_Closed);
                 
                 
-                OperationContext oc = OperationContext.Current;
-                string remote_ip = (oc.IncomingMessageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty).Address;
-                string my_ip = oc.Channel.LocalAddress.Uri.Host;
+                string remote_ip = (context.IncomingMessageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty).Address;
+                string my_ip = context.Channel.LocalAddress.Uri.Host;
 
                 log("IP's are: remote: " + remote_ip + " my: " + my_ip);
                 
-                ClientEntry te = new ClientEntry(callback,
+                ClientEntry ce = new ClientEntry(callback,
                                                  incomingChannel, remote_ip, my_ip, 0);
 
                 lock (syncIDQuery)
                 {
-                    clientsWithoutID.Add(te); // this adds the call back obj to a list
-                    clients.Add(te); // this adds the call back obj to a list
+                    clientsWithoutID.Add(ce); // this adds the call back obj to a list
+                    clients.Add(ce); // this adds the call back obj to a list
                 }
 
                 newIDQuery.Set();
